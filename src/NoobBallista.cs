@@ -237,7 +237,7 @@ namespace NoobBallista
 
         private void OnDestroy()
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
 
         private void AddLocalizations()
@@ -548,7 +548,7 @@ namespace NoobBallista
         [HarmonyPatch(typeof(Turret), nameof(Turret.GetHoverText))]
         private class NoobBallista_Turret_GetHoverText_Patch
         {
-            private static bool Prefix(ref Turret __instance, ref string __result, ref bool __runOriginal)
+            private static bool Prefix(ref Turret __instance, ref string __result, bool __runOriginal)
             {
                 if (PluginEnabled.Value == false) return true;
 
@@ -623,7 +623,7 @@ namespace NoobBallista
         [HarmonyPatch(typeof(Turret), nameof(Turret.UseItem))]
         private class NoobBallista_UseItem_Patch
         {
-            private static bool Prefix(ref Turret __instance, Humanoid user, ItemDrop.ItemData item, ref bool __runOriginal)
+            private static bool Prefix(ref Turret __instance, Humanoid user, ItemDrop.ItemData item, bool __runOriginal)
             {
                 if (PluginEnabled.Value == false) return true;
 
@@ -717,7 +717,7 @@ namespace NoobBallista
         [HarmonyPatch(typeof(Turret), nameof(Turret.UpdateTarget))]
         private class NoobBallista_Turret_UpdateTarget_Patch
         {
-            private static bool Prefix(Turret __instance, float dt, ref bool __runOriginal)
+            private static bool Prefix(Turret __instance, float dt, bool __runOriginal)
             {
                 if (PluginEnabled.Value == false) return true;
 
@@ -822,7 +822,7 @@ namespace NoobBallista
         {
             private static void Postfix(Projectile __instance)
             {
-                if (!PluginEnabled.Value || !IsNoobProjectile(__instance)) return;
+                if (!PluginEnabled.Value || !IsNoobProjectile(__instance) || !IsRequiredAmmo.Value || !IsReturnAmmo.Value) return;
 
                 if (__instance.m_ttl <= 0f)
                 {
@@ -841,7 +841,7 @@ namespace NoobBallista
         [HarmonyPatch(typeof(Projectile), nameof(Projectile.OnHit))]
         private static class NoobBallista_Projectile_OnHit_Patch
         {
-            private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, bool water, ref bool __runOriginal)
+            private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, bool water, bool __runOriginal)
             {
                 if (PluginEnabled.Value && IsNoobProjectile(__instance) && collider != null)
                 {
