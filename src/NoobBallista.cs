@@ -754,6 +754,10 @@ namespace NoobBallista
                                 {
                                     SetupTarget(closestCreature);
                                 }
+                                else if (__instance.m_target != null)
+                                {
+                                    SetupTarget(null);
+                                }
                             }
                         }
                     }

@@ -46,14 +46,20 @@ namespace NoobBallista.Tests
             Appears(tamed, NoobBallista.IsTargetTamed);
             Character boss = Spawn<Character>("Eikthyr", new Vector3(0f, 0f, 5f));
             boss.m_boss = true;
-            Appears(boss, NoobBallista.IsTargetBoss);
+            Assert.Null(Scan(turret));
+            NoobBallista.IsTargetBoss.Value = true;
+            Assert.Same(boss, Scan(turret));
         }
 
         [Fact]
-        public void DropsATargetThatDiesAndAnyTargetWithoutAmmo()
+        public void DropsATargetThatLeavesViewOrDiesAndAnyTargetWithoutAmmo()
         {
             Turret turret = PlaceBallista();
             Character greyling = Spawn<Character>("Greyling", new Vector3(0f, 0f, 10f));
+            Assert.Same(greyling, Scan(turret));
+            greyling.transform.position = new Vector3(0f, 0f, 40f);
+            Assert.Null(Scan(turret));
+            greyling.transform.position = new Vector3(0f, 0f, 10f);
             Assert.Same(greyling, Scan(turret));
             greyling.m_health = 0f;
             turret.m_updateTargetTimer = 100f;
