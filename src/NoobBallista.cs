@@ -258,23 +258,23 @@ namespace NoobBallista
         private void CreateNoobBolt()
         {
             // < -- Change s_noobbolt -->
-            ItemConfig noobBaltisaCfg = new ItemConfig();
-            noobBaltisaCfg.Name = NameItem;
-            noobBaltisaCfg.Description = "$item_noobbolt_desc";
-            noobBaltisaCfg.CraftingStation = "piece_workbench";
-            noobBaltisaCfg.RepairStation = null;
-            noobBaltisaCfg.Amount = 30;
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("Wood", 10, 0, false));
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("Resin", 5, 0, false));
+            ItemConfig noobBoltCfg = new ItemConfig();
+            noobBoltCfg.Name = NameItem;
+            noobBoltCfg.Description = "$item_noobbolt_desc";
+            noobBoltCfg.CraftingStation = "piece_workbench";
+            noobBoltCfg.RepairStation = null;
+            noobBoltCfg.Amount = 30;
+            noobBoltCfg.AddRequirement(new RequirementConfig("Wood", 10, 0, false));
+            noobBoltCfg.AddRequirement(new RequirementConfig("Resin", 5, 0, false));
 
             Texture2D noobBoltIcon = AssetUtils.LoadTexture("TorroTix.NoobBallista/Assets/noobmissile_icon_red.png", true);
             Sprite noobBoltIconSprite = Sprite.Create(noobBoltIcon, new Rect(0f, 0f, noobBoltIcon.width, noobBoltIcon.height), Vector2.zero);
-            noobBaltisaCfg.Icons = new[] { noobBoltIconSprite };
+            noobBoltCfg.Icons = new[] { noobBoltIconSprite };
             Texture2D noobBoltTexture = AssetUtils.LoadTexture("TorroTix.NoobBallista/Assets/noobmissile_texture_red.png", true);
-            noobBaltisaCfg.StyleTex = noobBoltTexture;
+            noobBoltCfg.StyleTex = noobBoltTexture;
 
             // < -- Duplicate TurretBolt -->
-            CustomItem noobBolt = new CustomItem(NameBolt, "TurretBolt", noobBaltisaCfg);
+            CustomItem noobBolt = new CustomItem(NameBolt, "TurretBolt", noobBoltCfg);
             ItemManager.Instance.AddItem(noobBolt);
 
             // < -- Change noobbolt settings -->
@@ -295,25 +295,25 @@ namespace NoobBallista
         {
             // < -- Change noobballista settings -->
             // < -- Noob Ballista Turret -->
-            PieceConfig noobBaltisaCfg = new PieceConfig();
-            noobBaltisaCfg.Name = "$item_noobballista";
-            noobBaltisaCfg.Description = "$item_noobballista_desc";
-            noobBaltisaCfg.PieceTable = "Hammer";
-            noobBaltisaCfg.Category = "Misc";
-            noobBaltisaCfg.CraftingStation = "";
-            noobBaltisaCfg.AllowedInDungeons = true;
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("Wood", 12, 0, true));
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("Stone", 4, 0, true));
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("Resin", 20, 0, true));
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("DeerHide", 14, 0, true));
-            noobBaltisaCfg.AddRequirement(new RequirementConfig("LeatherScraps", 18, 0, true));
+            PieceConfig noobBallistaCfg = new PieceConfig();
+            noobBallistaCfg.Name = "$item_noobballista";
+            noobBallistaCfg.Description = "$item_noobballista_desc";
+            noobBallistaCfg.PieceTable = "Hammer";
+            noobBallistaCfg.Category = "Misc";
+            noobBallistaCfg.CraftingStation = "";
+            noobBallistaCfg.AllowedInDungeons = true;
+            noobBallistaCfg.AddRequirement(new RequirementConfig("Wood", 12, 0, true));
+            noobBallistaCfg.AddRequirement(new RequirementConfig("Stone", 4, 0, true));
+            noobBallistaCfg.AddRequirement(new RequirementConfig("Resin", 20, 0, true));
+            noobBallistaCfg.AddRequirement(new RequirementConfig("DeerHide", 14, 0, true));
+            noobBallistaCfg.AddRequirement(new RequirementConfig("LeatherScraps", 18, 0, true));
 
             Texture2D noobballistaIcon = AssetUtils.LoadTexture("TorroTix.NoobBallista/Assets/noobballista_icon.png", true);
-            Sprite noobBoltIconSprite = Sprite.Create(noobballistaIcon, new Rect(0f, 0f, noobballistaIcon.width, noobballistaIcon.height), Vector2.zero);
-            noobBaltisaCfg.Icon = noobBoltIconSprite;
+            Sprite noobBallistaIconSprite = Sprite.Create(noobballistaIcon, new Rect(0f, 0f, noobballistaIcon.width, noobballistaIcon.height), Vector2.zero);
+            noobBallistaCfg.Icon = noobBallistaIconSprite;
 
             // < -- Duplicate Ballista -->
-            CustomPiece noobballista = new CustomPiece(NameTurret, "piece_turret", noobBaltisaCfg);
+            CustomPiece noobballista = new CustomPiece(NameTurret, "piece_turret", noobBallistaCfg);
             PieceManager.Instance.AddPiece(noobballista);
 
             var noobBallistaPiece = noobballista.Piece;
@@ -329,10 +329,10 @@ namespace NoobBallista
                 var turret = noobBallistaPiece.GetComponent<Turret>();
                 if (turret != null)
                 {
-                    var noobBallistZView = turret.GetComponent<ZNetView>();
-                    if (noobBallistZView != null)
+                    var noobBallistaZView = turret.GetComponent<ZNetView>();
+                    if (noobBallistaZView != null)
                     {
-                        SetScale(noobBallistZView, BallistaSize.Value);
+                        SetScale(noobBallistaZView, BallistaSize.Value);
                     }
 
                     turret.m_ammoType = "$ammo_noobbolt";
@@ -675,13 +675,13 @@ namespace NoobBallista
 
                     if (CheckKeyHeld("left shift"))
                     {
-                        int num = Mathf.Min(__instance.m_maxAmmo - __instance.GetAmmo(), item.m_stack);
-                        user.GetInventory().RemoveItem(item, num);
-                        for (int i = 0; i < num; i++)
+                        int ammoToAdd = Mathf.Min(__instance.m_maxAmmo - __instance.GetAmmo(), item.m_stack);
+                        user.GetInventory().RemoveItem(item, ammoToAdd);
+                        for (int i = 0; i < ammoToAdd; i++)
                         {
                             __instance.m_nview.InvokeRPC("RPC_AddAmmo", new object[] { item.m_dropPrefab.name });
                         }
-                        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name + " " + num.ToString() + "pcs");
+                        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name + " " + ammoToAdd.ToString() + "pcs");
                     }
                     else
                     {
