@@ -20,7 +20,7 @@ namespace NoobBallista
         public const string PluginName = "TorroTix Noob Ballista";
         public const string PluginVersion = "1.1.0";
 
-        private Harmony harmony = new Harmony("TorroTix.NoobBallista");
+        private Harmony harmony = new Harmony(PluginGUID);
         private const string NameTurret = "NoobBallista";
         private const string NameBolt = "NoobBolt";
         private const string NameItem = "$item_noobbolt";
@@ -569,7 +569,7 @@ namespace NoobBallista
                     WearNTear wnt = __instance.gameObject.GetComponent<WearNTear>();
                     if (wnt != null)
                     {
-                        int hpleft = (int) +(wnt.GetHealthPercentage() * 100);
+                        int hpleft = (int)(wnt.GetHealthPercentage() * 100);
                         string hpleftcolor = "white";
                         if (hpleft > 60)
                         {
