@@ -29,7 +29,8 @@ namespace NoobBallista.Tests
             Spawn<Character>("Neck", new Vector3(0f, 0f, 35f));
             Assert.Same(greyling, Scan(turret));
 
-            // Each creature comes closer than the last: the ballista keeps its target until the setting allows the newcomer.
+            // Each creature comes closer than the last: the ballista keeps its target until the setting allows the newcomer,
+            // except a boss, which leaves it with none.
             Character expected = greyling;
             void Appears(Character creature, ConfigEntry<bool> setting)
             {
@@ -46,9 +47,8 @@ namespace NoobBallista.Tests
             Appears(tamed, NoobBallista.IsTargetTamed);
             Character boss = Spawn<Character>("Eikthyr", new Vector3(0f, 0f, 5f));
             boss.m_boss = true;
-            Assert.Null(Scan(turret));
-            NoobBallista.IsTargetBoss.Value = true;
-            Assert.Same(boss, Scan(turret));
+            expected = null;
+            Appears(boss, NoobBallista.IsTargetBoss);
         }
 
         [Fact]
